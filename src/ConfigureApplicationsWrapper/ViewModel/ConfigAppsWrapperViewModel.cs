@@ -7,8 +7,6 @@
  * logic and the launch read the shared window's list control directly.
  */
 using Agilent.SA.Application.ResourceCatalog;
-using Agilent.SA.Nodes;
-using Agilent.SA.Readers;
 using Agilent.SA.Utils;
 using ConfigureApplicationsWrapper.Model;
 using System;

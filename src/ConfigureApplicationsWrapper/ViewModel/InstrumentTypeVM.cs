@@ -3,8 +3,6 @@
  * keep the bound radio button in step. The model number, the text and disposal are passed through
  * to the model.
  */
-using Agilent.SA.Nodes;
-using Agilent.SA.Readers;
 using ConfigureApplicationsWrapper.Model;
 using System;
 using System.Diagnostics;

@@ -33,6 +33,7 @@ namespace ConfigureApplicationsWrapper.Tests
             File.WriteAllText(file, xml);
             xSAConfiguration.Reset();
             xSAConfiguration.CreateInstance("N/A", file);
+            File.Delete(file);
         }
 
         [Fact]

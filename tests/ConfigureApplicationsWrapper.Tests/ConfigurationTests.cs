@@ -94,6 +94,10 @@ namespace ConfigureApplicationsWrapper.Tests
             Assert.True(service.ValidateAuthorizationCode("tests", authCode, Validator));
             Assert.False(service.ValidateAuthorizationCode("tests", authCode + 1, Validator));
             Assert.Equal(0u, service.GenerateAuthCode("tests", challenge, "unknown"));
+            Assert.False(service.ValidateAuthorizationCode("tests", "0", "unknown"));
+            // Validations on several threads at once share one HMAC.
+            Assert.True(Enumerable.Range(0, 20000).AsParallel().WithDegreeOfParallelism(4)
+                .All(i => service.ValidateAuthorizationCode("tests", authCode, Validator)));
 
             service.ChallengeCodeStatus.Single(c => c.Name == "tests").IsExpired = true;
             Assert.False(service.ValidateAuthorizationCode("tests", authCode, Validator));

@@ -292,8 +292,8 @@ namespace Xsa.Web.Config
 			// Generate the auth code
 			uint validateAuthCode = this.GenerateAuthCode( procConfigName, cVal.ChallengeCode, validatorName );
 
-			// See if they match
-			return ( authCode == validateAuthCode );
+			// See if they match; an unknown validator never matches, although its expected code is 0
+			return HasValidator( validatorName ) && ( authCode == validateAuthCode );
 		}
 
 		/// <summary>
@@ -305,8 +305,8 @@ namespace Xsa.Web.Config
 		[System.Security.Permissions.StrongNameIdentityPermission( System.Security.Permissions.SecurityAction.Demand, PublicKey = AuthenticationService.DemandedPublicKey )]
 		internal bool ValidateAuthorizationCode( string procConfigName, string authCode, string validatorName )
 		{
-			// Text that is blank or not a uint parses to 0; it passes only if the expected code is
-			// 0, which GenerateAuthCode returns for an unknown validator.
+			// Text that is blank or not a uint parses to 0, which fails unless the validator's hash
+			// truly is 0.
 			return ValidateAuthorizationCode( procConfigName, ChallengeCodeEntry.ParseCode( authCode ), validatorName );
 		}
 
@@ -335,8 +335,12 @@ namespace Xsa.Web.Config
 			// Build the string we want to hash
 			string ToBeHashed = string.Format( "{0},{1},{2:0000000000}", machineName, procConfigName, challenge );
 
-			// Hash to convert it to
-			byte[] hc_1 = _validatorTable[validatorName].ComputeHash( Encoding.Unicode.GetBytes( ToBeHashed ) );
+			// Hash to convert it to; the HMAC is shared and not thread safe, so one hash at a time
+			byte[] hc_1;
+			lock( _stateLock )
+			{
+				hc_1 = _validatorTable[validatorName].ComputeHash( Encoding.Unicode.GetBytes( ToBeHashed ) );
+			}
 
 			// Return the hash code
 			uint authcode = 0;

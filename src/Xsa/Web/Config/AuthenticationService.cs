@@ -26,7 +26,7 @@ namespace Xsa.Web.Config
 		/// <summary>
 		/// Instance for Singleton
 		/// </summary>
-		private static AuthenticationService _instance;
+		private static AuthenticationService _instance = new AuthenticationService();
 
 		/// <summary>
 		/// Hash table of HMACSHA1 values, keyed by validator name
@@ -100,8 +100,8 @@ namespace Xsa.Web.Config
 		/// </summary>
 		public static AuthenticationService Instance
 		{
-			// The null check is not locked, so two threads arriving first together can each build
-			// an instance and one is lost.
+			// Built with the class's statics, so two threads arriving first together get the same
+			// instance.
 			get
 			{
 				if( _instance == null )
@@ -276,24 +276,26 @@ namespace Xsa.Web.Config
 		public bool ValidateAuthorizationCode( string procConfigName, uint authCode, string validatorName )
 		{
 
-			// The table is read here without _stateLock, while GenerateChallengeCode can add to it
-			// under the lock.
-			if( ! _processChallengeCodes.ContainsKey( procConfigName ) )
+			// The table is read under the same lock that GenerateChallengeCode adds to it with.
+			lock( _stateLock )
 			{
-				return false;
-			}
-			ChallengeCodeEntry cVal = _processChallengeCodes[procConfigName];
-			// Expiry is checked before hashing, so an old code fails even with a correct hash.
-			if( cVal.IsExpired)
-			{
-				return false;
-			}
+				if( ! _processChallengeCodes.ContainsKey( procConfigName ) )
+				{
+					return false;
+				}
+				ChallengeCodeEntry cVal = _processChallengeCodes[procConfigName];
+				// Expiry is checked before hashing, so an old code fails even with a correct hash.
+				if( cVal.IsExpired)
+				{
+					return false;
+				}
 
-			// Generate the auth code
-			uint validateAuthCode = this.GenerateAuthCode( procConfigName, cVal.ChallengeCode, validatorName );
+				// Generate the auth code
+				uint validateAuthCode = this.GenerateAuthCode( procConfigName, cVal.ChallengeCode, validatorName );
 
-			// See if they match; an unknown validator never matches, although its expected code is 0
-			return HasValidator( validatorName ) && ( authCode == validateAuthCode );
+				// See if they match; an unknown validator never matches, although its expected code is 0
+				return HasValidator( validatorName ) && ( authCode == validateAuthCode );
+			}
 		}
 
 		/// <summary>

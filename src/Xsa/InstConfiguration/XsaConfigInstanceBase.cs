@@ -38,7 +38,7 @@ namespace Xsa.InstConfiguration
         static XsaConfigInstanceBase()
         {
             // must be first
-            if (MaintenanceSetup.ChallengeCodeInstSetupDone)
+            if (!MaintenanceSetup.ChallengeCodeInstSetupDone)
             {
                 RegAndConfigHelper.ReportDebugStatus("Interface Setup", "Setup is out of order");
             }
@@ -90,10 +90,6 @@ namespace Xsa.InstConfiguration
                     return;
                 }
 
-                // The instance is registered before the interfaces are fetched, still under the
-                // lock, so other threads wait rather than see a half-set singleton.
-                _theInstance = this;
-                
                 // The public interface is always read-only.
                 if (xSAConfigMaintenance.IsLoaded)
                 {
@@ -116,6 +112,10 @@ namespace Xsa.InstConfiguration
                      challengeCode, MaintenanceSetup.XsaConfigMaintenanceName);
 
                 _maintenanceInterface = xSAConfigMaintenance.GetMaintenanceInterface(exeGeneratedAuthCode);
+
+                // The instance is registered only once the interfaces are fetched, so a load that
+                // throws leaves no half-set singleton and the next construction tries again.
+                _theInstance = this;
             }
         }
 
@@ -136,7 +136,7 @@ namespace Xsa.InstConfiguration
                     }
                     // Reads the singleton's field rather than this object's, so any instance, even
                     // one rejected as a duplicate, returns the singleton's interface.
-                    return _theInstance._publicInterface;
+                    return _theInstance == null ? null : _theInstance._publicInterface;
                 }
             }
         }
@@ -158,7 +158,7 @@ namespace Xsa.InstConfiguration
                     }
                     // Same rule as PublicInterface: the singleton's maintenance interface is
                     // returned.
-                    return _theInstance._maintenanceInterface;
+                    return _theInstance == null ? null : _theInstance._maintenanceInterface;
                 }
             }
         }

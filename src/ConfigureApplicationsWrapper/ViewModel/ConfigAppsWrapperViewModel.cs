@@ -117,9 +117,12 @@ namespace ConfigureApplicationsWrapper.ViewModel
                     // The whole model number is passed, slashes included: "M1/M2" gives the
                     // argument "/t:M1/M2".
                     startInfo.Arguments = "/t:" + typeVM.ModelNumber;
-                    Process proc = new Process();
-                    proc.StartInfo = startInfo;
-                    proc.Start();
+                    // Disposing releases only this side's handle; the started tool keeps running.
+                    using (Process proc = new Process())
+                    {
+                        proc.StartInfo = startInfo;
+                        proc.Start();
+                    }
                 }
                 catch (Exception ex)
                 {

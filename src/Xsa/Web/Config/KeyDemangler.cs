@@ -24,7 +24,7 @@ namespace Xsa.Web.Config
 				int expandedSize = keyOriginalSize * keyStretchMultiplier;
 				// Seeding Random with the same value replays the same mask sequence MangleKey
 				// used, which is how the masks are rebuilt without being stored.
-				System.Random GenericRandomSequence = new Random(size[2]);
+				System.Random seededSequence = new Random(size[2]);
 
 				int[] KeyIF = mangledPieces[1] as int[];
 				byte[] KeyBF = mangledPieces[3] as byte[];
@@ -36,7 +36,7 @@ namespace Xsa.Web.Config
 				int[] KeyReverseInts;
 				byte[] KeyReverseBytes;	
 				KeyDemangler.GenerateBasePieces(expandedSize, 
-					GenericRandomSequence, 
+					seededSequence, 
 					out KeyForwardInts,
 					out KeyForwardBytes,
 					out KeyReverseInts,
@@ -103,8 +103,7 @@ namespace Xsa.Web.Config
 		{
 			int keyShift = i % 24;
 			int keyValue = value ^ mask;
-			int twobytes = keyValue >> keyShift;
-			return (byte)twobytes;
+			return (byte)(keyValue >> keyShift);
 		}
 	}
 }

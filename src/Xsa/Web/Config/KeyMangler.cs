@@ -21,7 +21,7 @@ namespace Xsa.Web.Config
 		/// <summary>
 		/// Written into the size piece so DemangleKey can seed the same Random sequence.
 		/// </summary>
-		private const int RandowSeed = 1092387456;
+		private const int RandomSeed = 1092387456;
 		/// <summary>
 		/// Each key byte sits every third slot of its piece; with a 20 byte key each piece has 60
 		/// slots.
@@ -36,7 +36,7 @@ namespace Xsa.Web.Config
 		{
 			int keyShift = i % 24;
 			// Shifting by at most 23 bits keeps all 8 key bits inside the 32-bit int.
-			int keyValueShifted = ( ( int )key[i] ) << keyShift;
+			int keyValueShifted = key[i] << keyShift;
 			return ( keyValueShifted ^ mask );
 		}
 
@@ -45,7 +45,7 @@ namespace Xsa.Web.Config
 			List<Object> mangledPieces = new List<object>();
 
 			int expandedSize = key.Length * ExpansionMultiplier;
-			System.Random GenericRandomSequence = new Random( RandowSeed );
+			System.Random seededSequence = new Random( RandomSeed );
 
 			// Now get ready to pull bits and pieces from these base sequences
 			int[] KeyForwardInts;
@@ -53,7 +53,7 @@ namespace Xsa.Web.Config
 			int[] KeyReverseInts;
 			byte[] KeyReverseBytes;
 			KeyDemangler.GenerateBasePieces( expandedSize, 
-				GenericRandomSequence, 
+				seededSequence, 
 				out KeyForwardInts,
 				out KeyForwardBytes,
 				out KeyReverseInts,
@@ -80,7 +80,7 @@ namespace Xsa.Web.Config
 
 			// Size info first: length, stride and seed, which DemangleKey reads as size[0],
 			// size[1], size[2].
-			mangledPieces.Add(new int[]{ key.Length, ExpansionMultiplier, RandowSeed });
+			mangledPieces.Add(new int[]{ key.Length, ExpansionMultiplier, RandomSeed });
 			mangledPieces.Add( KeyForwardInts );
 			// Reverse bytes come before forward bytes here; DemangleKey reads index 2 as KeyBR and
 			// 3 as KeyBF.
@@ -106,7 +106,7 @@ namespace Xsa.Web.Config
 			maskBytes[0] = ( byte )( mask & 0x000000ff );
 			maskBytes[1] = ( byte )( ( mask & 0x0000ff00 ) >> 8 );
 			maskBytes[2] = ( byte )( ( mask & 0x00ff0000 ) >> 16 );
-			maskBytes[3] = ( byte )( ( mask & 0xff000000 ) >> 24 );;
+			maskBytes[3] = ( byte )( ( mask & 0xff000000 ) >> 24 );
 
 			// Mask each byte 
 			int maskByteCount = 0;

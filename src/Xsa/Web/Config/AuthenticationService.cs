@@ -338,10 +338,10 @@ namespace Xsa.Web.Config
 			string ToBeHashed = string.Format( "{0},{1},{2:0000000000}", machineName, procConfigName, challenge );
 
 			// Hash to convert it to; the HMAC is shared and not thread safe, so one hash at a time
-			byte[] hc_1;
+			byte[] hash;
 			lock( _stateLock )
 			{
-				hc_1 = _validatorTable[validatorName].ComputeHash( Encoding.Unicode.GetBytes( ToBeHashed ) );
+				hash = _validatorTable[validatorName].ComputeHash( Encoding.Unicode.GetBytes( ToBeHashed ) );
 			}
 
 			// Return the hash code
@@ -350,7 +350,7 @@ namespace Xsa.Web.Config
 			// byte 19 shifts 0.
 			for( int i = 16; i < HashCodeSize; ++i )
 			{
-				authcode |= ( ( uint )hc_1[i] << ( ( HashCodeSize - 1 - i ) * 8 ) );
+				authcode |= ( ( uint )hash[i] << ( ( HashCodeSize - 1 - i ) * 8 ) );
 			}
 
 			return authcode;

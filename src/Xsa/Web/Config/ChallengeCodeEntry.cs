@@ -94,8 +94,7 @@ namespace Xsa.Web.Config
 			{
 				// Uses local clock time, so a clock change can shorten or stretch the period.
 				double period = ( DateTime.Now - _lastGenerateTime ).TotalMinutes;
-				bool IsExpired = period > ExpirationPeriod;
-				return IsExpired;
+				return period > ExpirationPeriod;
 			}
 			internal set
 			{
@@ -152,8 +151,7 @@ namespace Xsa.Web.Config
 		/// <returns></returns>
 		private static bool IsValidKey( string name )
 		{
-			bool isValidKey = m_keys.ContainsKey( name );
-			return isValidKey;
+			return m_keys.ContainsKey( name );
 		}
 
 		/// <summary>

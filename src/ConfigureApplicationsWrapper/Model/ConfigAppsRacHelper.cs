@@ -133,7 +133,6 @@ namespace ConfigureApplicationsWrapper.Model
                 {
                 }
 
-                string finalMessage = string.Format("[{0}] {1}: {2}", postInstError, codeSegment, msg);
                 // The trace line uses the error level in brackets as its category, for example
                 // "[L]".
                 Trace.WriteLine(sb.ToString(), "[" + postInstError.ToString() + "]");

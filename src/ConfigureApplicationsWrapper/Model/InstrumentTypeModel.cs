@@ -32,7 +32,7 @@ namespace ConfigureApplicationsWrapper.Model
             }
             // For HostIdModel values "B", "A" and "B" the result is "A/B". When no process config
             // matches, it falls back to the family's own model number.
-            _modelNumber = string.Join<string>("/", modelNumbers.ToArray<string>());
+            _modelNumber = string.Join("/", modelNumbers);
             if (string.IsNullOrEmpty(_modelNumber))
             {
                 _modelNumber = this._familyConfig.ModelNumber;
@@ -46,13 +46,9 @@ namespace ConfigureApplicationsWrapper.Model
 
         public int CompareTo(InstrumentTypeModel other)
         {
-            int ret = 0;
             // Uses the culture-sensitive string comparison. Equal model numbers compare as 0,
             // which a SortedSet treats as the same item.
-            ret = this.ModelNumber.CompareTo(other.ModelNumber);
-            if (ret != 0)
-                return ret;
-            return 0;
+            return this.ModelNumber.CompareTo(other.ModelNumber);
         }
 
         public string DebugName

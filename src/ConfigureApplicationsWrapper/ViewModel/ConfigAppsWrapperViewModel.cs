@@ -101,7 +101,7 @@ namespace ConfigureApplicationsWrapper.ViewModel
                     string firmwarePath = string.Empty;
                     // Looks up a string from HKLMAgt using "FirmwarePath" and the product family
                     // name; this executable's folder is also passed to the lookup.
-                    bool found = RegHelper.TryGetKeyValue<string>(RegistryKeys.HKLMAgt, "FirmwarePath", prodFamily.ToString(), out firmwarePath, curPath, false);
+                    RegHelper.TryGetKeyValue<string>(RegistryKeys.HKLMAgt, "FirmwarePath", prodFamily.ToString(), out firmwarePath, curPath, false);
                     string configureApplicationsPath = Path.GetFullPath(Path.Combine(firmwarePath, configureApplicationsName));
                     if (!File.Exists(configureApplicationsPath))
                     {
@@ -126,7 +126,6 @@ namespace ConfigureApplicationsWrapper.ViewModel
                 }
                 catch (Exception ex)
                 {
-                    string errMsg = "Failed to launch " + configureApplicationsName + "." + Environment.NewLine + ex.Message;
                     System.Windows.MessageBox.Show(ex.ToString(),
                         "Fail to launch ConfigureApplications.exe",
                         System.Windows.MessageBoxButton.OK,
@@ -174,16 +173,14 @@ namespace ConfigureApplicationsWrapper.ViewModel
                 // only one selected item allows
                 foreach (InstrumentTypeVM item in this._instrumentTypeVMList)
                 {
-                    var itemVM = item as InstrumentTypeVM;
-                    if (itemVM != null)
-                        itemVM.IsSelected = false;
+                    item.IsSelected = false;
                 }
 
                 // just in case the selected object is not the same
                 foreach (var item in this._mainWindow._instrumentTypeList.SelectedItems)
                 {
                     var itemVM = item as InstrumentTypeVM;
-                    if (itemVM != null && (object)typeVM == (object)itemVM)
+                    if (itemVM != null && typeVM == itemVM)
                     {
                         typeVM.IsSelected = true;
                         this._mainWindow._instrumentTypeList.SelectedItem = item;
